@@ -189,6 +189,7 @@ namespace LanleVel.Record.Impl
             RecordScnHelper.ScnLib_SetVideoQuality(28);
             RecordScnHelper.ScnLib_SetVideoFrameRate(this.recordRate);
             RecordScnHelper.ScnLib_SetCaptureRegion(left, top, right, bottom);
+            RecordScnHelper.ScnLib_RecordWebcamOnly(false);
             recordStarted = RecordScnHelper.ScnLib_StartRecording();
 
             // The volume poller starts only for screen recording, and only once even if called
