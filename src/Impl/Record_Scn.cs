@@ -35,12 +35,12 @@ namespace LanleVel.Record.Impl
         private void GetMicrophoneVolume_DoWork(object sender, DoWorkEventArgs e)
         {
             // Polls until StopRecording calls CancelAsync; only screen recording starts this loop.
-            while (!getMicrophoneVolume.CancellationPending)
+            var worker = (BackgroundWorker)sender;
+            while (!worker.CancellationPending)
             {
                 var volume = RecordScnHelper.ScnLib_GetAudioSourceVolumeLevel(false);
                 // Handlers run on the worker thread, so UI handlers must marshal back themselves.
-                if (MicrophoneVolumeChangedEvent != null)
-                    MicrophoneVolumeChangedEvent(volume);
+                MicrophoneVolumeChangedEvent?.Invoke(volume);
 
                 // Sets the poll interval at roughly 33 volume updates per second.
                 Thread.Sleep(30);
@@ -193,9 +193,16 @@ namespace LanleVel.Record.Impl
             recordStarted = RecordScnHelper.ScnLib_StartRecording();
 
             // The volume poller starts only for screen recording, and only once even if called
-            // again while busy.
+            // again while busy; one still winding down after a stop is left to exit, and a new
+            // worker polls for this recording.
             if (recordStarted)
             {
+                if (getMicrophoneVolume.IsBusy && getMicrophoneVolume.CancellationPending)
+                {
+                    getMicrophoneVolume = new BackgroundWorker();
+                    getMicrophoneVolume.WorkerSupportsCancellation = true;
+                    getMicrophoneVolume.DoWork += GetMicrophoneVolume_DoWork;
+                }
                 if (!getMicrophoneVolume.IsBusy)
                 {
                     getMicrophoneVolume.RunWorkerAsync();
