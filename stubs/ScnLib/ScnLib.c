@@ -15,8 +15,8 @@
 /* Win32 BOOL, as .NET marshals bool. */
 typedef int BOOL;
 
-static BOOL initialized, recordAudio, webcamOnly, mirroring, flipping;
-static int audioBitrate, microphone, videoWidth, videoHeight, quality, level;
+static BOOL initialized, recordAudio, webcamOnly;
+static int microphone, videoWidth, videoHeight, quality, level;
 static int region[4];
 static double frameRate;
 static char videoPath[4096];
@@ -55,7 +55,8 @@ BOOL ScnLib_SetLicenseW(const uint16_t *name, const uint16_t *email, const uint1
 
 BOOL ScnLib_Initialize(void) { return initialized = 1; }
 
-void ScnLib_SetAudioBitrate(int kbps) { audioBitrate = kbps; }
+/* Encoding nothing, the stand-in has no use for the audio bitrate or the webcam direction. */
+void ScnLib_SetAudioBitrate(int kbps) { }
 
 int ScnLib_GetAudioSourceDeviceCount(BOOL playback)
 {
@@ -106,7 +107,7 @@ void ScnLib_SetCaptureRegion(int left, int top, int right, int bottom)
 
 void ScnLib_RecordWebcamOnly(BOOL enable) { webcamOnly = enable; }
 
-void ScnLib_SetWebcamDirection(BOOL mirror, BOOL flip) { mirroring = mirror; flipping = flip; }
+void ScnLib_SetWebcamDirection(BOOL mirror, BOOL flip) { }
 
 void ScnLib_InputWebcamFrame(const unsigned char *rgb, int width, int height, int bitCount)
 {
