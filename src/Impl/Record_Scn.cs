@@ -54,14 +54,14 @@ namespace LanleVel.Record.Impl
             // The native library has to be loaded and initialized before devices can be counted.
             InitializeRecord();
 
-            var count = Impl.Scn.RecordScnHelper.ScnLib_GetAudioSourceDeviceCount(false);
+            var count = RecordScnHelper.ScnLib_GetAudioSourceDeviceCount(false);
 
             for (int i = 0; i < count; i++)
             {
                 // Buffer of 300 characters receives the device name; the native call fills it in
                 // place.
                 var sb = new StringBuilder(300);
-                Impl.Scn.RecordScnHelper.ScnLib_GetAudioSourceDeviceW(false, i, sb);
+                RecordScnHelper.ScnLib_GetAudioSourceDeviceW(false, i, sb);
                 microPhones.Add(new MicroPhone { IndexKey = i, Name = sb.ToString() });
             }
 
@@ -137,7 +137,7 @@ namespace LanleVel.Record.Impl
 
         public bool SetScreenPosition(int left, int top, int right, int bottom)
         {
-            RecordScnHelper.ScnLib_SetCaptureRegion( left,  top,  right,  bottom);
+            RecordScnHelper.ScnLib_SetCaptureRegion(left, top, right, bottom);
             return true;
         }
 
