@@ -149,8 +149,6 @@ namespace LanleVel.Record.Impl
 
         public bool StartRecording(string savePath, int width, int height)
         {
-            bool recordStarted = false;
-
             // Initialization may fail silently; the native calls below still run, and the start
             // result is what the caller sees.
             InitializeRecord();
@@ -169,9 +167,7 @@ namespace LanleVel.Record.Impl
 
             RecordScnHelper.ScnLib_SetWebcamDirection(false, true);
 
-            recordStarted = RecordScnHelper.ScnLib_StartRecording();
-
-            return recordStarted;
+            return RecordScnHelper.ScnLib_StartRecording();
         }
 
         public bool StartRecordingScreen()
@@ -181,8 +177,6 @@ namespace LanleVel.Record.Impl
 
         public bool StartRecordingScreen(string savePath, int left, int top, int right, int bottom)
         {
-            bool recordStarted = false;
-
             InitializeRecord();
 
             RecordScnHelper.ScnLib_SetVideoPathW(savePath);
@@ -190,7 +184,7 @@ namespace LanleVel.Record.Impl
             RecordScnHelper.ScnLib_SetVideoFrameRate(this.recordRate);
             RecordScnHelper.ScnLib_SetCaptureRegion(left, top, right, bottom);
             RecordScnHelper.ScnLib_RecordWebcamOnly(false);
-            recordStarted = RecordScnHelper.ScnLib_StartRecording();
+            bool recordStarted = RecordScnHelper.ScnLib_StartRecording();
 
             // The volume poller starts only for screen recording, and only once even if called
             // again while busy; one still winding down after a stop is left to exit, and a new
